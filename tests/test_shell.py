@@ -72,8 +72,8 @@ class ShellTest(unittest.TestCase):
     def setUp(self):
         self.home = tempfile.mkdtemp()
         self.addCleanup(shutil.rmtree, self.home, True)
-        self.build = os.path.join(self.home, "build")
-        shutil.copytree(BUILD, self.build)
+        self.data = os.path.join(self.home, ".local", "share", TITLE)
+        self.build = BUILD
 
     def start(self, **env):
         out = open(os.path.join(self.home, "mono.out"), "wb")
@@ -106,7 +106,7 @@ class ShellTest(unittest.TestCase):
             return ""
 
     def console_log(self):
-        return self.read(".local", "share", TITLE, "logs", "console.log")
+        return self.read(self.data, "logs", "console.log")
 
     def assert_dialog(self, title, seconds=30):
         self.assertTrue(wait_for(lambda: title in windows(), seconds), title + " dialog not shown")
@@ -147,19 +147,20 @@ class ShellTest(unittest.TestCase):
             self.assertEqual(self.console_log().count('"GET / HTTP/1.1"'), run)
 
     def test_error_dialogs(self):
+        """Each case breaks its own copy of the build output."""
+        self.build = os.path.join(self.home, "build")
         runtime = os.path.join(self.build, "resources", "runtime", "python.exe")
         app = os.path.join(self.build, "resources", "app", "dyhot")
-        data = os.path.join(self.home, ".local", "share", TITLE)
         cases = [
             ("应用不完整", lambda: os.remove(runtime), 30),
             ("启动失败", lambda: os.chmod(runtime, 0o644), 30),
             ("服务异常退出", lambda: shutil.rmtree(app), 30),
             ("启动超时", lambda: pathlib.Path(app, "panel.py").write_text("import time\ntime.sleep(600)\n"), 90),
-            ("缺少 WebView2 运行时", lambda: os.makedirs(data, exist_ok=True) or pathlib.Path(data, "WebView2").touch(), 30),
+            ("缺少 WebView2 运行时", lambda: os.makedirs(self.data, exist_ok=True) or pathlib.Path(self.data, "WebView2").touch(), 30),
         ]
         for title, breaks, seconds in cases:
             with self.subTest(title):
-                shutil.rmtree(self.build)
+                shutil.rmtree(self.build, True)
                 shutil.copytree(BUILD, self.build)
                 breaks()
                 shell = self.start()
