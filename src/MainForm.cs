@@ -24,6 +24,7 @@ namespace DyhotShell
         private Label status;
         private ProgressBar progress;
         private StreamWriter consoleLog;
+        private volatile bool closing;
 
         public MainForm()
         {
@@ -194,6 +195,8 @@ namespace DyhotShell
                 // A server that exits ends the wait at once instead of running out the tries.
                 if (serverProcess == null || serverProcess.HasExited)
                 {
+                    // OnClosing sets closing before it kills the server; that exit is no failure.
+                    if (closing) return;
                     BeginInvoke(new Action(delegate
                     {
                         Fail("服务异常退出", "后台服务启动失败，请查看日志：\n" + homeDir + @"\logs\panel.log");
@@ -241,8 +244,7 @@ namespace DyhotShell
             CoreWebView2Environment.CreateAsync(null, userData, null)
                 .ContinueWith(delegate(System.Threading.Tasks.Task<CoreWebView2Environment> t)
                 {
-                    // Continuations run on pool threads, so the form is only touched through
-                    // BeginInvoke.
+                    // This continuation runs on the UI thread, where the control must be called.
                     if (t.IsFaulted || t.IsCanceled)
                     {
                         BeginInvoke(new Action(delegate
@@ -268,7 +270,7 @@ namespace DyhotShell
                         }
                         BeginInvoke(new Action(ConfigureWebView));
                     });
-                });
+                }, System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
         }
 
         private void ConfigureWebView()
@@ -303,6 +305,7 @@ namespace DyhotShell
 
         private void OnClosing(object sender, FormClosingEventArgs e)
         {
+            closing = true;
             try
             {
                 if (consoleLog != null)

@@ -16,8 +16,15 @@ namespace Microsoft.Web.WebView2.WinForms
     {
         public CoreWebView2 CoreWebView2 { get; private set; }
 
+        /// <summary>
+        /// Like the real control, works only on the UI thread; elsewhere the task faults.
+        /// </summary>
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
         {
+            if (InvokeRequired)
+            {
+                return Task.FromException(new InvalidOperationException("EnsureCoreWebView2Async must be called on the UI thread."));
+            }
             CoreWebView2 = new CoreWebView2(this);
             return Task.FromResult(0);
         }
