@@ -86,9 +86,19 @@ class ShellTest(unittest.TestCase):
     def end(self, shell):
         if shell.poll() is not None:
             return
-        for pid in self.servers(shell) + [str(shell.pid)]:
+        servers = self.servers(shell)
+        for pid in servers + [str(shell.pid)]:
             os.kill(int(pid), signal.SIGKILL)
         shell.wait()
+        # A killed server holds its port until it has exited; then it is gone or a zombie.
+        wait_for(lambda: all(self.exited(pid) for pid in servers))
+
+    def exited(self, pid):
+        try:
+            with open("/proc/%s/status" % pid) as f:
+                return "\nState:\tZ" in f.read()
+        except FileNotFoundError:
+            return True
 
     def servers(self, shell):
         return subprocess.run(["pgrep", "-P", str(shell.pid)], capture_output=True, text=True).stdout.split()
