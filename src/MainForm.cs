@@ -189,8 +189,7 @@ namespace DyhotShell
         /// </summary>
         private void WaitForServer()
         {
-            int i;
-            for (i = 0; i < 150; i = i + 1)
+            for (int i = 0; i < 150; i++)
             {
                 // A server that exits ends the wait at once instead of running out the tries.
                 if (serverProcess == null || serverProcess.HasExited)
