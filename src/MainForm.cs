@@ -166,11 +166,11 @@ namespace DyhotShell
             consoleLog = new StreamWriter(fs, Encoding.UTF8) { AutoFlush = true };
 
             // Handlers are attached before reading begins so no early line is missed.
-            serverProcess.OutputDataReceived += delegate(object s, System.Diagnostics.DataReceivedEventArgs a)
+            serverProcess.OutputDataReceived += delegate(object s, DataReceivedEventArgs a)
             {
                 if (a.Data != null) SafeLog(a.Data);
             };
-            serverProcess.ErrorDataReceived += delegate(object s, System.Diagnostics.DataReceivedEventArgs a)
+            serverProcess.ErrorDataReceived += delegate(object s, DataReceivedEventArgs a)
             {
                 if (a.Data != null) SafeLog(a.Data);
             };
